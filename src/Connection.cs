@@ -562,7 +562,7 @@ namespace NatoNews.Server
 			if (Parameters[0] == '<' && Parameters[Parameters.Length - 1] == '>')
 			{
 				articleNum = 0;
-				indexAfter = 3;
+				indexAfter = 2;
 				article = _DB.GetArticleText(_ServerID, Parameters);
 			}
 			else
