@@ -256,17 +256,23 @@ namespace NatoNews.Server
 		private void List()
 		{
 			_Up.WriteLine("LIST");
-			_Down.WriteLine(_Up.ReadLine());
-			for (String strLine = String.Empty; strLine != "."; _Down.WriteLine(strLine))
-				strLine = _Up.ReadLine();
+			String strLine = _Up.ReadLine();
+			_Down.WriteLine(strLine);
+			if (strLine.StartsWith("215"))
+				for (strLine = String.Empty; strLine != "."; _Down.WriteLine(strLine))
+					if ((strLine = _Up.ReadLine()) == null)
+						throw new EndOfStreamException();
 		}
 
 		private void NewGroups(string Parameters)
 		{
 			_Up.WriteLine("NEWGROUPS " + Parameters);
-			_Down.WriteLine(_Up.ReadLine());
-			for (String strLine = String.Empty; strLine != "."; _Down.WriteLine(strLine))
-				strLine = _Up.ReadLine();
+			String strLine = _Up.ReadLine();
+			_Down.WriteLine(strLine);
+			if (strLine.StartsWith("231"))
+				for (strLine = String.Empty; strLine != "."; _Down.WriteLine(strLine))
+					if ((strLine = _Up.ReadLine()) == null)
+						throw new EndOfStreamException();
 		}
 
 		private void Group(string Parameters)
@@ -311,6 +317,8 @@ namespace NatoNews.Server
 				while (line != ".")
 				{
 					line = _Down.ReadLine();
+					if (line == null)
+						throw new EndOfStreamException();
 					_Up.WriteLine(line);
 				}
 				_Down.WriteLine(_Up.ReadLine());
@@ -409,6 +417,8 @@ namespace NatoNews.Server
 						while (true)
 						{
 							line = _Up.ReadLine();
+							if (line == null)
+								throw new EndOfStreamException();
 							if (line == ".")
 								break;
 							_Down.WriteLine(line);
@@ -604,7 +614,8 @@ namespace NatoNews.Server
 				_Down.WriteLine(line);
 				StringWriter text = new StringWriter();
 				for (; line != "."; _Down.WriteLine(line), text.WriteLine(line))
-					line = _Up.ReadLine();
+					if ((line = _Up.ReadLine()) == null)
+						throw new EndOfStreamException();
 
 				if (article == null)
 					_DB.InsertArticleText(_ServerID, messageID, text.ToString(), _NewsgroupID, articleNum);

@@ -72,10 +72,9 @@ public class StreamedSocket {
         if (_Stream != null)
             _Stream.Close();
 
-        if (_Socket.Connected) {
+        if (_Socket.Connected)
             _Socket.Shutdown(SocketShutdown.Both);
-            _Socket.Close();
-        }
+        _Socket.Close();
     }
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Xunit;
 
@@ -96,6 +97,17 @@ namespace NatoNews.Server.Tests
 				Assert.Equal("500 command not recognized", client.Send("XHDR Subject a-b"));
 				Assert.Equal("Invalid XHDR bounds: a-b", client.LastError());
 			}
+			// An upstream server that closes in the middle of its answer ends the session.
+			int port;
+			Client.ScriptedUpstream(out port, "200 reader", "211 1 1 1 cut.group", "221 header follows\r\n1 Cut");
+			using (Client client = new Client())
+			{
+				client.Send("AUTHINFO USER 127.0.0.1:" + port + ":");
+				client.Send("GROUP cut.group");
+				Assert.Equal("221 header follows", client.Send("XHDR Subject 1-1"));
+				Assert.Equal("1 Cut", client.ReadLine());
+				Assert.Null(client.ReadLine());
+			}
 		}
 
 		[Fact]
@@ -140,6 +152,20 @@ namespace NatoNews.Server.Tests
 				Assert.Equal("430 no such article found", client.Send("ARTICLE 1x"));
 				Assert.Equal("Error parsing article number: 1x", client.LastError());
 				Assert.StartsWith("423 ", client.Send("ARTICLE 999999999"));
+			}
+			// An upstream server that closes in the middle of an article ends the session, and
+			// nothing is cached.
+			int port;
+			string messageID = "<" + Guid.NewGuid().ToString("N") + "@natonews.test>";
+			Client.ScriptedUpstream(out port, "200 reader", "211 1 1 1 cut.group", "220 0 " + messageID + " article\r\nPath: cut");
+			using (Client client = new Client())
+			{
+				client.Send("AUTHINFO USER 127.0.0.1:" + port + ":");
+				client.Send("GROUP cut.group");
+				Assert.Equal("220 0 " + messageID + " article", client.Send("ARTICLE " + messageID));
+				Assert.Equal("Path: cut", client.ReadLine());
+				Assert.Null(client.ReadLine());
+				Assert.Equal(0L, Client.Sql("SELECT COUNT(*) FROM ARTICLES WHERE MESSAGEID = $1", messageID));
 			}
 		}
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Npgsql;
 using Xunit;
 
@@ -53,6 +54,8 @@ namespace NatoNews.Server.Tests
 					Thread.Sleep(100);
 				}
 			}
+			// A server that hangs fails the test instead of stalling it.
+			_Socket.ReceiveTimeout = 10000;
 			_Reader = new StreamReader(_Socket.GetStream());
 			_Writer = new StreamWriter(_Socket.GetStream()) { NewLine = "\r\n", AutoFlush = true };
 			Greeting = ReadLine();
@@ -74,9 +77,14 @@ namespace NatoNews.Server.Tests
 			return _Reader.ReadLine();
 		}
 
-		public string Send(string Line)
+		public void Write(string Line)
 		{
 			_Writer.WriteLine(Line);
+		}
+
+		public string Send(string Line)
+		{
+			Write(Line);
 			return ReadLine();
 		}
 
@@ -108,6 +116,38 @@ namespace NatoNews.Server.Tests
 		{
 			Send("MODE READER");
 			return (string)Sql("SELECT ERRORTEXT FROM ERRORS ORDER BY ID DESC LIMIT 1");
+		}
+
+		/// <summary>
+		/// Plays an upstream server on a free port for one connection: greets, answers each line it
+		/// reads with the next of Replies, stops sending, then reads to the end. The task gives the
+		/// lines read.
+		/// </summary>
+		public static Task<List<string>> ScriptedUpstream(out int Port, params string[] Replies)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			return Task.Run(() =>
+			{
+				using (TcpClient socket = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					StreamReader reader = new StreamReader(socket.GetStream());
+					StreamWriter writer = new StreamWriter(socket.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+					writer.WriteLine("200 upstream");
+					List<string> lines = new List<string>();
+					foreach (string reply in Replies)
+					{
+						lines.Add(reader.ReadLine());
+						writer.WriteLine(reply);
+					}
+					socket.Client.Shutdown(SocketShutdown.Send);
+					for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+						lines.Add(line);
+					return lines;
+				}
+			});
 		}
 
 		public static object Sql(string Query, params object[] Values)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace NatoNews.Server.Tests
@@ -56,6 +57,21 @@ namespace NatoNews.Server.Tests
 				Assert.Contains(client.ReadList(), line => line.StartsWith(Client.Group + " "));
 				Assert.StartsWith("231 ", client.Send("NEWGROUPS 19700101 000000"));
 				Assert.Contains(client.ReadList(), line => line.StartsWith(Client.Group + " "));
+				// An error reply has no list after it.
+				Assert.StartsWith("501 ", client.Send("NEWGROUPS garbage"));
+				Assert.StartsWith("215 ", client.Send("LIST"));
+			}
+			int port;
+			Client.ScriptedUpstream(out port, "200 reader", "480 authentication required", "215 list\r\ncut.group 1 1 y");
+			using (Client client = new Client())
+			{
+				client.Send("AUTHINFO USER 127.0.0.1:" + port + ":");
+				Assert.Equal("480 authentication required", client.Send("LIST"));
+				Assert.Equal("200 hello, you can post", client.Send("MODE READER"));
+				// An upstream server that closes in the middle of a list ends the session.
+				Assert.Equal("215 list", client.Send("LIST"));
+				Assert.Equal("cut.group 1 1 y", client.ReadLine());
+				Assert.Null(client.ReadLine());
 			}
 		}
 
@@ -71,6 +87,17 @@ namespace NatoNews.Server.Tests
 				Assert.Contains("Subject: Posted", lines);
 				Assert.Equal("Body of Posted", lines[lines.Count - 1]);
 			}
+			// A client that leaves in the middle of a post ends the session upstream too.
+			int port;
+			Task<List<string>> upstream = Client.ScriptedUpstream(out port, "200 reader", "340 send article");
+			using (Client client = new Client())
+			{
+				client.Send("AUTHINFO USER 127.0.0.1:" + port + ":");
+				client.Send("POST");
+				client.Write("Subject: Left");
+			}
+			Assert.True(upstream.Wait(5000));
+			Assert.Equal(new List<string> { "MODE READER", "POST", "Subject: Left" }, upstream.Result);
 		}
 
 		[Fact]
