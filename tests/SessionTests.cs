@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xunit;
@@ -76,7 +77,7 @@ namespace NatoNews.Server.Tests
 		}
 
 		[Fact]
-		public void PostedArticleCanBeReadBack()
+		public async Task PostedArticleCanBeReadBack()
 		{
 			using (Client client = Client.Reader())
 			{
@@ -96,8 +97,7 @@ namespace NatoNews.Server.Tests
 				client.Send("POST");
 				client.Write("Subject: Left");
 			}
-			Assert.True(upstream.Wait(5000));
-			Assert.Equal(new List<string> { "MODE READER", "POST", "Subject: Left" }, upstream.Result);
+			Assert.Equal(new List<string> { "MODE READER", "POST", "Subject: Left" }, await upstream.WaitAsync(TimeSpan.FromSeconds(5)));
 		}
 
 		[Fact]
