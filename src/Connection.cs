@@ -508,10 +508,10 @@ namespace NatoNews.Server
 								_DB.InsertError("Unexpected XOVER summary format: " + line);
 							else
 							{
-								long wordNum;
+								long articleNum;
 								try
 								{
-									wordNum = long.Parse(words[0]);
+									articleNum = long.Parse(words[0]);
 								}
 								catch (FormatException)
 								{
@@ -539,11 +539,11 @@ namespace NatoNews.Server
 									lines = -1;
 								}
 
-								DataRow[] existingSummary = dataTable.Select("NUM = " + wordNum);
+								DataRow[] existingSummary = dataTable.Select("NUM = " + articleNum);
 								if (existingSummary.Length > 0)
 									_DB.UpdateArticleSummary((long)existingSummary[0][0], words[1], words[2], words[3], words[5], bytes, lines, words[8]);
 								else
-									_DB.InsertArticleSummary(_ServerID, _NewsgroupID, wordNum, words[4], words[1], words[2], words[3], words[5], bytes, lines, words[8]);
+									_DB.InsertArticleSummary(_ServerID, _NewsgroupID, articleNum, words[4], words[1], words[2], words[3], words[5], bytes, lines, words[8]);
 							}
 						}
 				}
