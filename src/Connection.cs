@@ -567,12 +567,10 @@ namespace NatoNews.Server
 		{
 			Article article;
 			long articleNum;
-			int indexAfter;
 			string line;
 			if (Parameters[0] == '<' && Parameters[Parameters.Length - 1] == '>')
 			{
 				articleNum = 0;
-				indexAfter = 2;
 				article = _DB.GetArticleText(_ServerID, Parameters);
 			}
 			else
@@ -587,7 +585,6 @@ namespace NatoNews.Server
 					_DB.InsertError("Error parsing article number: " + Parameters);
 					return;
 				}
-				indexAfter = 2;
 				article = _DB.GetArticleText(_NewsgroupID, articleNum);
 			}
 
@@ -609,7 +606,7 @@ namespace NatoNews.Server
 					return;
 				}
 
-				string messageID = words[indexAfter];
+				string messageID = words[2];
 
 				_Down.WriteLine(line);
 				StringWriter text = new StringWriter();
