@@ -106,14 +106,14 @@ public class StreamedSocket {
     }
 
     public void WriteLines(string lines) {
-        StringReader l = new StringReader(lines);
+        StringReader reader = new StringReader(lines);
         try {
             // Peek stops the loop at the end of the text, so a trailing newline adds no empty
             // line; an empty string writes nothing.
-            while (l.Peek() >= 0) 
-                WriteLine(l.ReadLine());
+            while (reader.Peek() >= 0) 
+                WriteLine(reader.ReadLine());
         } finally {
-            l.Close();
+            reader.Close();
         }
     }
 
