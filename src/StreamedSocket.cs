@@ -101,8 +101,8 @@ public class StreamedSocket {
     }
 
     public void WriteLine(string Line, object Arg0, object Arg1, object Arg2, object Arg3) {
-        _Writer.WriteLine(Line, new object[] { Arg0, Arg1, Arg2, Arg3 });
-        if (Debug) Console.WriteLine("Write:\t" + Line, new object[] { Arg0, Arg1, Arg2, Arg3 });            
+        _Writer.WriteLine(Line, Arg0, Arg1, Arg2, Arg3);
+        if (Debug) Console.WriteLine("Write:\t" + Line, Arg0, Arg1, Arg2, Arg3);            
     }
 
     public void WriteLines(string lines) {
